@@ -57,7 +57,7 @@ namespace Microsoft.R.trackR
 
         private void Initialize()
         {
-            instance.StartRecorderTask();
+            StartRecorderTask();
             Initialized = true;
         }
 
