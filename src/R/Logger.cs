@@ -252,8 +252,6 @@ namespace Microsoft.R.trackR
                             
                         }
                     }
-
-                    telemetryEvent = null;
                 }
                 finally
                 {
