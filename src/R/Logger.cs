@@ -264,18 +264,18 @@ namespace Microsoft.R.trackR
         #endregion
 
         #region private variables
-        private List<IRecorder> recorders = new List<IRecorder>();
+        private List<IRecorder> recorders;
         private Task recorderTask;
 
         /// <summary>
         /// A thread safe queue for telemetry events
         /// </summary>
-        private ConcurrentQueue<IEvent> eventQueue = new ConcurrentQueue<IEvent>();
+        private ConcurrentQueue<IEvent> eventQueue;
 
         /// <summary>
         /// Enables safe modification of recorders while recorders are being used
         /// </summary>
-        private ReaderWriterLockSlim recorderLock = new ReaderWriterLockSlim();
+        private ReaderWriterLockSlim recorderLock;
 
         private CancellationTokenSource eventTaskCancelSource = null;
 
